@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Alretro.Threading;
-using Alretro.Classic.Core;
+using Alretro.Core;
 using Alretro.Burst.Library;
 
 namespace Alretro.Burst.Library.Mining

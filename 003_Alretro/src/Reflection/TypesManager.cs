@@ -122,7 +122,7 @@ namespace Alretro.Reflection
 
                         // Passing true includes inherited attributes, so a derived type is indexed
                         // under its base type's Bind and Associate markers as well.
-                        IEnumerable<Attribute> attrs = t.GetTypeInfo().GetCustomAttributes(true);
+                        IEnumerable<Attribute> attrs = t.GetTypeInfo().GetCustomAttributes(true).Cast<Attribute>();
                         if (attrs != null)
                         {
                             foreach (Attribute attr in attrs)

@@ -3,6 +3,12 @@ using System.Threading.Tasks;
 
 namespace Alretro.Threading
 {
+    public delegate void TaskWorkerStopped(TaskWorker worker, Object obj);
+
+    public delegate void TaskWorkerStart(TaskWorkerState workerState);
+
+    public delegate void ParameterizedTaskWorkerStart(TaskWorkerState workerState, Object args);
+
     public class TaskWorker
     {
         /// <summary>
