@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using Alretro.Extension;
+using Alretro.IO;
+using Xunit;
+
+namespace Alretro.Tests
+{
+    public class StreamTests
+    {
+        private static byte[] Bytes(int count, int seed = 0)
+        {
+            byte[] bytes = new byte[count];
+            for (int i = 0; i < count; i++) bytes[i] = (byte)(i * 7 + seed);
+            return bytes;
+        }
+
+        private static byte[] Slice(byte[] bytes, int start, int count)
+        {
+            byte[] slice = new byte[count];
+            Array.Copy(bytes, start, slice, 0, count);
+            return slice;
+        }
+
+        [Fact]
+        public void NotBufferedFileStreamReadsAnyRange()
+        {
+            string path = Path.GetTempFileName();
+            byte[] content = Bytes(5000);
+            File.WriteAllBytes(path, content);
+            try
+            {
+                using (NotBufferedFileStream stream = new NotBufferedFileStream(path, FileMode.Open, FileAccess.Read))
+                {
+                    byte[] buffer = new byte[110];
+                    Assert.Equal(100, stream.Read(buffer, 10, 701, 100));
+                    Assert.Equal(Slice(content, 701, 100), Slice(buffer, 10, 100));
+
+                    MemoryStream destination = new MemoryStream();
+                    Assert.Equal(10, stream.Read(destination, 4990, 50));
+                    Assert.Equal(Slice(content, 4990, 10), Slice(destination.ToArray(), 0, 10));
+                    Assert.Equal(10, destination.Length);
+
+                    Assert.Equal(0, stream.Read(buffer, 0, 6000, 10));
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void JointStreamReadsAndWritesAcrossParts()
+        {
+            MemoryStream first = new MemoryStream(Bytes(10));
+            MemoryStream second = new MemoryStream(Bytes(5, 100));
+            JointStream joint = new JointStream(first, second);
+            Assert.Equal(15, joint.Length);
+
+            joint.Position = 8;
+            byte[] buffer = new byte[10];
+            Assert.Equal(7, joint.Read(buffer, 0, 10));
+            Assert.Equal(new byte[] { 56, 63, 100, 107, 114, 121, 128 }, Slice(buffer, 0, 7));
+            Assert.Equal(15, joint.Position);
+            Assert.Equal(0, joint.Read(buffer, 0, 10));
+
+            joint.Position = 9;
+            joint.Write(new byte[] { 1, 2, 3 }, 0, 3);
+            Assert.Equal(1, first.ToArray()[9]);
+            Assert.Equal(new byte[] { 2, 3 }, Slice(second.ToArray(), 0, 2));
+            Assert.Throws<ArgumentOutOfRangeException>(() => joint.Position = 16);
+        }
+
+        [Fact]
+        public void RestrictedSubStreamKeepsToItsWindow()
+        {
+            MemoryStream baseStream = new MemoryStream(Bytes(100));
+            SubStream sub = new SubStream(baseStream, 20, 10, true);
+            byte[] buffer = new byte[20];
+            Assert.Equal(10, sub.Read(buffer, 0, 20));
+            Assert.Equal(Slice(Bytes(100), 20, 10), Slice(buffer, 0, 10));
+            Assert.Equal(10, sub.Position);
+
+            Assert.Equal(10, sub.Seek(50, SeekOrigin.Begin));
+            Assert.Equal(7, sub.Seek(-3, SeekOrigin.End));
+            Assert.Equal(9, sub.Seek(2, SeekOrigin.Current));
+            Assert.Equal(10, sub.Seek(5, SeekOrigin.Current));
+            Assert.Throws<ArgumentOutOfRangeException>(() => sub.Position = 11);
+
+            sub.Position = 8;
+            sub.Write(new byte[] { 9, 9, 9 }, 0, 3);
+            Assert.Equal(new byte[] { 9, 9, (byte)(30 * 7) }, Slice(baseStream.ToArray(), 28, 3));
+        }
+
+        [Fact]
+        public void UnrestrictedSubStreamRunsPastItsWindow()
+        {
+            MemoryStream baseStream = new MemoryStream(Bytes(100));
+            SubStream sub = new SubStream(baseStream, 20, 10, false);
+            sub.Position = 15;
+            byte[] buffer = new byte[5];
+            Assert.Equal(5, sub.Read(buffer, 0, 5));
+            Assert.Equal(Slice(Bytes(100), 35, 5), buffer);
+        }
+
+        [Fact]
+        public void StreamExtensionsCopyAndMoveLongCounts()
+        {
+            MemoryStream source = new MemoryStream(Bytes(100));
+            MemoryStream destination = new MemoryStream();
+            source.Position = 10;
+            source.CopyTo(destination, 16, 50);
+            Assert.Equal(Slice(Bytes(100), 10, 50), destination.ToArray());
+
+            byte[] buffer = new byte[30];
+            source.Position = 0;
+            Assert.Equal(20L, source.Read(buffer, 5, 20L));
+            Assert.Equal(Slice(Bytes(100), 0, 20), Slice(buffer, 5, 20));
+
+            MemoryStream written = new MemoryStream();
+            written.Write(buffer, 5, 20L);
+            Assert.Equal(Slice(Bytes(100), 0, 20), written.ToArray());
+        }
+    }
+}
