@@ -379,8 +379,11 @@ namespace Alretro.Burst.Library.Mining
                                 stream.Read(data, 0, (int)initialRead);
                             }
 
+                            // A read never takes nonces past the end of the current stagger group.
+                            ulong readNonces = Math.Min(noncesPerReadBlock, staggerSize - extendedIndex);
+
                             // Parse data read earlier
-                            for (uint i = 0; i < noncesPerReadBlock; ++i)
+                            for (uint i = 0; i < readNonces; ++i)
                             {
                                 // calculate current nonce
                                 ulong currentNonce = wp.PlotFile.NonceStart + extendedStartStaggerBlock + i;
@@ -414,8 +417,8 @@ namespace Alretro.Burst.Library.Mining
                             // Both counters advance together: extendedStartStaggerBlock tracks the
                             // nonce offset from the file start, extendedIndex the position inside
                             // the current stagger group.
-                            extendedStartStaggerBlock += noncesPerReadBlock;
-                            extendedIndex += noncesPerReadBlock;
+                            extendedStartStaggerBlock += readNonces;
+                            extendedIndex += readNonces;
 
                             // increment progress indicator
                             RaiseMinerTaskProgress(wp.PlotFile.FilePath, processedNonces, wp.NonceCount);
