@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using Alretro.Burst.Library;
 using Alretro.Burst.Library.Miner;
+using Alretro.Burst.Library.Mining;
 
 namespace BurstNode
     {
@@ -18,17 +19,11 @@ namespace BurstNode
         private readonly HttpListener listener = new HttpListener();
         private readonly Timer blockTimer;
 
-        private ulong height;
-        private ulong baseTarget;
-        private ulong targetDeadline;
-        private string generationSignature;
+        private MiningInfo round;
 
         public NodeServer(string address, ulong height, ulong baseTarget, string generationSignature, ulong targetDeadline, int blockSeconds)
             {
-            this.height = height;
-            this.baseTarget = baseTarget;
-            this.generationSignature = generationSignature;
-            this.targetDeadline = targetDeadline;
+            round = new MiningInfo(DateTime.UtcNow, baseTarget, height, generationSignature, targetDeadline);
 
             listener.Prefixes.Add("http://" + address + "/");
             listener.Start();
@@ -44,10 +39,10 @@ namespace BurstNode
             {
             lock (sync)
                 {
-                byte[] hash = new MinerShabal().Digest(BurstHelper.CalculateGenSig(generationSignature));
-                generationSignature = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
-                height++;
-                Console.WriteLine("{0:HH:mm:ss}: round {1}", DateTime.Now, height);
+                byte[] hash = new MinerShabal().Digest(round.GenerationSignature);
+                round = new MiningInfo(DateTime.UtcNow, round.BaseTarget, round.Height + 1,
+                    BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant(), round.TargetDeadline);
+                Console.WriteLine("{0:HH:mm:ss}: round {1}", DateTime.Now, round.Height);
                 }
             }
 
@@ -73,18 +68,20 @@ namespace BurstNode
             int status = 200;
             string body;
             var query = context.Request.QueryString;
+            MiningInfo current;
+            lock (sync)
+                current = round;
             switch (query["requestType"])
                 {
                 case "getMiningInfo":
-                    lock (sync)
-                        body = string.Format("{{\"baseTarget\":\"{0}\",\"targetDeadline\":\"{1}\",\"generationSignature\":\"{2}\",\"height\":\"{3}\"}}",
-                            baseTarget, targetDeadline, generationSignature, height);
+                    body = string.Format("{{\"baseTarget\":\"{0}\",\"targetDeadline\":\"{1}\",\"generationSignature\":\"{2}\",\"height\":\"{3}\"}}",
+                        current.BaseTarget, current.TargetDeadline, current.GenerationSignatureString, current.Height);
                     break;
                 case "submitNonce":
                     ulong nonce, accountId;
                     if (ulong.TryParse(query["nonce"], out nonce) && ulong.TryParse(query["accountId"], out accountId))
                         {
-                        body = string.Format("{{\"result\":\"success\",\"deadline\":\"{0}\"}}", CalculateDeadline(accountId, nonce));
+                        body = string.Format("{{\"result\":\"success\",\"deadline\":\"{0}\"}}", CalculateDeadline(current, accountId, nonce));
                         break;
                         }
                     status = 400;
@@ -105,21 +102,13 @@ namespace BurstNode
             }
 
         /// <summary>
-        /// The deadline of the nonce under the current round, from the nonce's own scoop.
+        /// The deadline of the nonce under the given round, from the nonce's scoop for that round.
         /// </summary>
-        private ulong CalculateDeadline(ulong accountId, ulong nonce)
+        private static ulong CalculateDeadline(MiningInfo round, ulong accountId, ulong nonce)
             {
-            byte[] signature;
-            ulong roundHeight, roundBaseTarget;
-            lock (sync)
-                {
-                signature = BurstHelper.CalculateGenSig(generationSignature);
-                roundHeight = height;
-                roundBaseTarget = baseTarget;
-                }
-            int scoop = BurstHelper.CalculateScoopNumber(signature, roundHeight, roundBaseTarget);
             MinerShabal hasher = new MinerShabal();
-            return BurstHelper.CalculateDeadline(ref hasher, signature, PlotWriter.GenerateNonce(accountId, nonce), scoop * PlotWriter.ScoopSize, roundBaseTarget);
+            return BurstHelper.CalculateDeadline(ref hasher, round.GenerationSignature, PlotWriter.GenerateNonce(accountId, nonce),
+                round.ScoopNumber * PlotWriter.ScoopSize, round.BaseTarget);
             }
 
         public void Dispose()
