@@ -28,6 +28,8 @@ namespace Alretro.Tests
             Assert.Equal("1011001010", bits.ToString('1', '0'));
             Assert.Equal("11001010", bits.SubBitArray(2).ToString('1', '0'));
             Assert.Equal("110", bits.SubBitArray(2, 3).ToString('1', '0'));
+            Assert.Equal("11001010", bits.SubBitArray(2, 0).ToString('1', '0'));
+            Assert.Equal("11001010", bits.SubBitArray(2, -3).ToString('1', '0'));
             Assert.Equal("0101001101", bits.Reverse().ToString('1', '0'));
             Assert.True(bits.SubBitArray(0, 2).Concat(bits.SubBitArray(2)).Compare(bits));
             Assert.False(bits.Compare(bits.Reverse()));
@@ -49,12 +51,15 @@ namespace Alretro.Tests
         }
 
         [Fact]
-        public void ReadToNextSiblingSkipsChildren()
+        public void ReadToNextSiblingSkipsChildrenAndStopsAtTheParentsEnd()
         {
-            XmlReader reader = XmlReader.Create(new StringReader("<r><a><b/><c>x</c></a><d/></r>"));
+            XmlReader reader = XmlReader.Create(new StringReader("<list><a><x/><y>t</y></a><b/><c>text</c></list><tail/>"),
+                new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
             reader.ReadToFollowing("a");
             Assert.True(reader.ReadToNextSibling());
-            Assert.Equal("d", reader.LocalName);
+            Assert.Equal("b", reader.LocalName);
+            Assert.True(reader.ReadToNextSibling());
+            Assert.Equal("c", reader.LocalName);
             Assert.False(reader.ReadToNextSibling());
         }
 

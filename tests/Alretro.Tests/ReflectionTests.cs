@@ -3,6 +3,7 @@ using System.CodeDom.Compiler;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using Alretro.Reflection;
 using Microsoft.CSharp;
 using Xunit;
@@ -76,13 +77,11 @@ namespace Alretro.Tests
             {
                 AppDomainAssemblyCollector.AddAssemblyDirectory(directory);
                 AppDomainAssemblyCollector.LoadAllAssemblies(false);
-                Assembly plugin = new AppDomainAssemblyCollector().Assemblies.Single(a => a.GetName().Name == "FolderPlugin");
+                AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("DynamicBeside"), AssemblyBuilderAccess.Run);
 
-                StaticAssemblyCollector collector = new StaticAssemblyCollector();
-                collector.RegisterAssembly(plugin);
-                TypesManager.AssemblyCollector = collector;
+                TypesManager.AssemblyCollector = new AppDomainAssemblyCollector();
                 TypesManager.Rebuild();
-                Assert.Equal("FolderPlugin", TypesManager.GetBoundTypes(typeof(BindTarget)).Single().Name);
+                Assert.Contains("FolderPlugin", TypesManager.GetBoundTypes(typeof(BindTarget)).Select(t => t.Name));
                 AppDomainAssemblyCollector.ClearAssemblyDirectories();
             }
             finally

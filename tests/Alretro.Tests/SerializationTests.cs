@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -131,6 +132,32 @@ namespace Alretro.Tests
         }
 
         [Fact]
+        public void ValuesReadBackUnderAnotherCulture()
+        {
+            CultureInfo previous = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                XmlSerializationHelper helper = new XmlSerializationHelper();
+                StringBuilder xml = new StringBuilder();
+                using (XmlWriter writer = XmlWriter.Create(xml))
+                {
+                    writer.WriteStartElement("root");
+                    helper.WriteAttribute(writer, "ratio", 12.5);
+                    writer.WriteEndElement();
+                }
+                XmlReader reader = Reader(xml.ToString());
+                reader.MoveToContent();
+                Assert.Equal(12.5, helper.ReadAttribute<double>(reader, "ratio"));
+                Assert.Equal(1.5, StringSerializationHelper.Deserialize<double>(StringSerializationHelper.Serialize(1.5)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = previous;
+            }
+        }
+
+        [Fact]
         public void ReadGenericElementRefusesAnUnrelatedType()
         {
             XmlSerializationHelper helper = new XmlSerializationHelper();
@@ -205,6 +232,9 @@ namespace Alretro.Tests
             Assert.Equal(12, StringSerializationHelper.Deserialize<int>("{" + values[1] + "}"));
             Coordinates coordinates = StringSerializationHelper.Deserialize<Coordinates>("{" + values[2] + "}");
             Assert.Equal(2, coordinates.Y);
+            Coordinates item = new Coordinates();
+            StringSerializationHelper.Deserialize(item, "{" + values[2] + "}");
+            Assert.Equal(2, item.Y);
             Assert.Null(StringSerializationHelper.Deserialize<Animal>("{x}"));
         }
     }

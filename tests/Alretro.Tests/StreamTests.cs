@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Alretro.Extension;
 using Alretro.IO;
 using Xunit;
@@ -22,32 +23,80 @@ namespace Alretro.Tests
             return slice;
         }
 
-        [Fact]
-        public void NotBufferedFileStreamReadsAnyRange()
+        /// <summary>
+        /// Writes content to a temporary file, hands it to use through a NotBufferedFileStream and
+        /// returns the file's bytes afterwards.
+        /// </summary>
+        private static byte[] OnFile(byte[] content, FileAccess access, Action<NotBufferedFileStream> use)
         {
             string path = Path.GetTempFileName();
-            byte[] content = Bytes(5000);
             File.WriteAllBytes(path, content);
             try
             {
-                using (NotBufferedFileStream stream = new NotBufferedFileStream(path, FileMode.Open, FileAccess.Read))
-                {
-                    byte[] buffer = new byte[110];
-                    Assert.Equal(100, stream.Read(buffer, 10, 701, 100));
-                    Assert.Equal(Slice(content, 701, 100), Slice(buffer, 10, 100));
-
-                    MemoryStream destination = new MemoryStream();
-                    Assert.Equal(10, stream.Read(destination, 4990, 50));
-                    Assert.Equal(Slice(content, 4990, 10), Slice(destination.ToArray(), 0, 10));
-                    Assert.Equal(10, destination.Length);
-
-                    Assert.Equal(0, stream.Read(buffer, 0, 6000, 10));
-                }
+                using (NotBufferedFileStream stream = new NotBufferedFileStream(path, FileMode.Open, access))
+                    use(stream);
+                return File.ReadAllBytes(path);
             }
             finally
             {
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void NotBufferedFileStreamReadsAnyRange()
+        {
+            byte[] content = Bytes(5000);
+            OnFile(content, FileAccess.Read, stream =>
+            {
+                byte[] buffer = new byte[110];
+                Assert.Equal(100, stream.Read(buffer, 10, 701, 100));
+                Assert.Equal(Slice(content, 701, 100), Slice(buffer, 10, 100));
+
+                MemoryStream destination = new MemoryStream();
+                Assert.Equal(10, stream.Read(destination, 4990, 50));
+                Assert.Equal(Slice(content, 4990, 10), Slice(destination.ToArray(), 0, 10));
+                Assert.Equal(10, destination.Length);
+
+                Assert.Equal(0, stream.Read(buffer, 0, 6000, 10));
+            });
+        }
+
+        [Fact]
+        public void NotBufferedFileStreamMovesPastWhatItReadsAndWrites()
+        {
+            byte[] content = Bytes(10000);
+            byte[] written = OnFile(content, FileAccess.ReadWrite, stream =>
+            {
+                byte[] buffer = new byte[6];
+                Assert.Equal(3, stream.Read(buffer, 0, 3));
+                Assert.Equal(3, stream.Read(buffer, 3, 3));
+                Assert.Equal(Slice(content, 0, 6), buffer);
+                MemoryStream rest = new MemoryStream();
+                stream.CopyTo(rest);
+                Assert.Equal(Slice(content, 6, 9994), rest.ToArray());
+
+                stream.Position = 701;
+                stream.Write(new byte[] { 1, 2, 3 }, 0, 3);
+                Assert.Equal(704, stream.Position);
+            });
+            Assert.Equal(new byte[] { 1, 2, 3, content[704] }, Slice(written, 701, 4));
+        }
+
+        [Fact]
+        public void NotBufferedFileStreamWritesAnyRange()
+        {
+            byte[] content = Bytes(1000);
+            byte[] written = OnFile(content, FileAccess.ReadWrite, stream =>
+            {
+                stream.Write(new byte[] { 9, 8, 7, 6 }, 1, 701, 3);
+                stream.Write(new MemoryStream(new byte[] { 5, 4, 3 }), 1100, 2);
+            });
+            byte[] expected = new byte[1102];
+            content.CopyTo(expected, 0);
+            new byte[] { 8, 7, 6 }.CopyTo(expected, 701);
+            new byte[] { 5, 4 }.CopyTo(expected, 1100);
+            Assert.Equal(expected, written);
         }
 
         [Fact]
@@ -91,6 +140,26 @@ namespace Alretro.Tests
             sub.Position = 8;
             sub.Write(new byte[] { 9, 9, 9 }, 0, 3);
             Assert.Equal(new byte[] { 9, 9, (byte)(30 * 7) }, Slice(baseStream.ToArray(), 28, 3));
+        }
+
+        [Fact]
+        public async Task SubStreamAsyncCallsMoveItsPosition()
+        {
+            MemoryStream baseStream = new MemoryStream(Bytes(100));
+            SubStream sub = new SubStream(baseStream, 20, 30, true);
+            byte[] buffer = new byte[4];
+            Assert.Equal(4, await sub.ReadAsync(buffer, 0, 4));
+            Assert.Equal(Slice(Bytes(100), 20, 4), buffer);
+            Assert.Equal(4, sub.Position);
+            await sub.WriteAsync(new byte[] { 1, 2 }, 0, 2);
+            Assert.Equal(6, sub.Position);
+            Assert.Equal(new byte[] { 1, 2 }, Slice(baseStream.ToArray(), 24, 2));
+
+            sub.Position = 0;
+            MemoryStream copy = new MemoryStream();
+            Task copying = sub.CopyToAsync(copy);
+            Assert.Same(copying, await Task.WhenAny(copying, Task.Delay(5000)));
+            Assert.Equal(30, copy.Length);
         }
 
         [Fact]

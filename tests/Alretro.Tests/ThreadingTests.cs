@@ -47,6 +47,24 @@ namespace Alretro.Tests
         }
 
         [Fact]
+        public void WorkersStartAgainFromTheirStoppedHandler()
+        {
+            int threadRuns = 0, taskRuns = 0;
+            using (ManualResetEventSlim threadDone = new ManualResetEventSlim())
+            using (ManualResetEventSlim taskDone = new ManualResetEventSlim())
+            {
+                ThreadWorker thread = new ThreadWorker(state => Interlocked.Increment(ref threadRuns));
+                thread.ThreadWorkerStopped += (w, obj) => { if (threadRuns == 1) w.Start(); else threadDone.Set(); };
+                TaskWorker task = new TaskWorker((state, args) => Interlocked.Increment(ref taskRuns));
+                task.ThreadWorkerStopped += (w, obj) => { if (taskRuns == 1) w.Start(obj); else taskDone.Set(); };
+                thread.Start();
+                task.Start(1);
+                Assert.True(threadDone.Wait(5000));
+                Assert.True(taskDone.Wait(5000));
+            }
+        }
+
+        [Fact]
         public void TaskWorkerStopsWhenAskedAndReportsIt()
         {
             using (ManualResetEventSlim started = new ManualResetEventSlim())

@@ -160,9 +160,38 @@ namespace Alretro.IO
             else return 0;
         }
 
-		public void Write(byte[] array, Int32 offset, long position, int count) { }
+        /// <summary>
+        /// Reads the whole sectors that the range touches, copies the bytes in and writes those
+        /// sectors back, so every other byte keeps its value; a write past the end grows the file to
+        /// exactly position + count.
+        /// </summary>
+		public void Write(byte[] array, Int32 offset, long position, int count)
+        {
+            if (!fileStream.CanRead)
+            {
+                // A write-only stream cannot read the sectors back, so only the given bytes are written.
+                fileStream.Position = position;
+                fileStream.Write(array, offset, count);
+                return;
+            }
+            long start = (position / sectorSize) * sectorSize;
+            long end = ((position + count + sectorSize - 1) / sectorSize) * sectorSize;
+            long length = Math.Max(fileStream.Length, position + count);
+            byte[] buffer = new byte[end - start];
+            Read(buffer, 0, start, buffer.Length);
+            Buffer.BlockCopy(array, offset, buffer, (int)(position - start), count);
+            fileStream.Position = start;
+            fileStream.Write(buffer, 0, buffer.Length);
+            if (fileStream.Length > length) fileStream.SetLength(length);
+        }
 
-		public void Write(Stream source, long position, int count) { }
+		public void Write(Stream source, long position, int count)
+        {
+            byte[] array = new byte[count];
+            int result = 0, read;
+            while (result < count && (read = source.Read(array, result, count - result)) > 0) result += read;
+            Write(array, 0, position, result);
+        }
 
 		public override bool CanRead
         {
@@ -252,17 +281,22 @@ namespace Alretro.IO
         }
 
         /// <summary>
-        /// Reads at the current position through the aligned read; the position is first moved to
-        /// the sector start and stays where the aligned read ends, not after the bytes returned.
+        /// Reads at the current position through the aligned read; the position then ends after
+        /// the bytes returned.
         /// </summary>
         public override Int32 Read(byte[] buffer, int offset, int count)
         {
-            return Read(buffer, offset, this.Position, count);
+            long position = this.Position;
+            int result = Read(buffer, offset, position, count);
+            this.Position = position + result;
+            return result;
         }
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            Write(buffer, offset, Position, count);
+            long position = Position;
+            Write(buffer, offset, position, count);
+            Position = position + count;
         }
     }
 }

@@ -188,9 +188,7 @@ namespace Alretro.Serialization
         public T ReadAttribute<T>(XmlReader reader, String name)
         {
             String attributeValue = (String)reader.GetAttribute(name);
-            // Convert.ChangeType parses with the current culture, unlike the invariant formatting
-            // used when writing.
-            T value = (T)Convert.ChangeType(attributeValue, typeof(T));
+            T value = (T)Convert.ChangeType(attributeValue, typeof(T), CultureInfo.InvariantCulture);
             return value;
         }
 

@@ -213,8 +213,8 @@ namespace Alretro.Threading
 			}
 
 			// Waits for the previous thread before replacing it, so two threads never run the same
-			// delegate at once.
-			if (thread != null && (thread.ThreadState != ThreadState.Stopped || thread.ThreadState != ThreadState.Unstarted)) thread.Join();
+			// delegate at once; a handler of ThreadWorkerStopped runs on that thread and does not wait.
+			if (thread != null && thread != Thread.CurrentThread && (thread.ThreadState != ThreadState.Stopped || thread.ThreadState != ThreadState.Unstarted)) thread.Join();
 
 			lock (syncState)
 			{
@@ -239,7 +239,7 @@ namespace Alretro.Threading
 				throw new System.InvalidOperationException("InvalidOperation_ThreadWrongThreadStart");
 			}
 
-			if (thread != null && (thread.ThreadState != ThreadState.Stopped || thread.ThreadState != ThreadState.Unstarted)) thread.Join();
+			if (thread != null && thread != Thread.CurrentThread && (thread.ThreadState != ThreadState.Stopped || thread.ThreadState != ThreadState.Unstarted)) thread.Join();
 
 			lock (syncState)
 			{

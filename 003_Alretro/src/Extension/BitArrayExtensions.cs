@@ -20,9 +20,8 @@ namespace Alretro.Extension
 
         public static BitArray SubBitArray(this BitArray A, int start, int count)
         {
-            // A negative count means copy from start to the end of the array, using the count's
-            // magnitude capped at Length as the size.
-            int modCount = Math.Min(Math.Abs(count), A.Length);
+            // A count of zero or below means copy from start to the end of the array.
+            int modCount = count > 0 ? Math.Min(count, A.Length) : Math.Max(A.Length - start, 0);
 
             BitArray returnValue = new BitArray(new bool[modCount]);
             if (count > 0)

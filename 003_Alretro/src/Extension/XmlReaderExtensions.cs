@@ -21,11 +21,11 @@ namespace Alretro.Extension
                 if (!reader.Read())
                     return false;
             }
-            // Landing on the parent's end tag moves past it, so the result reflects the read after
-            // that end tag.
-            if (reader.NodeType == XmlNodeType.EndElement)
-                return reader.Read();
-            return true;
+            // Landing on the element's own end tag moves past it; the parent's end tag means there
+            // is no next sibling.
+            if (reader.NodeType == XmlNodeType.EndElement && reader.Depth == startDepth)
+                reader.Read();
+            return reader.NodeType != XmlNodeType.EndElement && !reader.EOF;
         }
     }
 }

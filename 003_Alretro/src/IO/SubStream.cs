@@ -233,10 +233,7 @@ namespace Alretro.IO
         {
             lock (baseStream)
             {
-                SetInternalStreamToPosition();
-                // Async calls only set the base position; position is not advanced when the task
-                // finishes, and restricted clipping does not apply.
-                return baseStream.ReadAsync(buffer, offset, count, cancellationToken);
+                return Task.Run(() => Read(buffer, offset, count));
             }
         }
 
@@ -277,8 +274,7 @@ namespace Alretro.IO
         {
             lock (baseStream)
             {
-                SetInternalStreamToPosition();
-                return baseStream.WriteAsync(buffer, offset, count, cancellationToken);
+                return Task.Run(() => Write(buffer, offset, count));
             }
         }
 

@@ -111,7 +111,8 @@ namespace Alretro.Reflection
             // empty arrays instead of throwing.
             if (AssemblyCollector != null)
             {
-                foreach (Assembly a in AssemblyCollector.Assemblies)
+                // Dynamic assemblies have no exported types to index, and asking for them throws.
+                foreach (Assembly a in AssemblyCollector.Assemblies.Where(assembly => !assembly.IsDynamic))
                 {
                     foreach (Type t in a.ExportedTypes)
                     {

@@ -134,10 +134,8 @@ namespace Alretro.Serialization
 
         public static void Deserialize(ITypeSerializable<string> item, string stringSerialization)
         {
-            // Strips the surrounding braces but does not unescape, unlike Deserialize<T>; the item
-            // receives the escaped text.
             stringSerialization = stringSerialization.Substring(1, stringSerialization.Length - 2);
-            item.Deserialize(stringSerialization);
+            item.Deserialize(UnslashString(stringSerialization));
         }
 
         public static T Deserialize<T>(string stringSerialization)
@@ -154,7 +152,7 @@ namespace Alretro.Serialization
                 item = Activator.CreateInstance<T>();
                 ((ITypeSerializable<string>)item).Deserialize(stringSerialization);
             }
-            else if (type.IsChildTypeOf(typeof(IConvertible))) item = (T)Convert.ChangeType(stringSerialization, type);
+            else if (type.IsChildTypeOf(typeof(IConvertible))) item = (T)Convert.ChangeType(stringSerialization, type, CultureInfo.InvariantCulture);
             else item = default(T);
 
             return item;

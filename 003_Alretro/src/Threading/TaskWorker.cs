@@ -171,8 +171,9 @@ namespace Alretro.Threading
             }
 
             // The previous task may still be finishing its finally block after the state turned
-            // Stopped; waiting lets it complete before a new one replaces it.
-            if (task != null && task.Status != TaskStatus.RanToCompletion && task.Status != TaskStatus.Canceled && task.Status != TaskStatus.Faulted)
+            // Stopped; waiting lets it complete before a new one replaces it. A handler of
+            // ThreadWorkerStopped runs on that task and does not wait for itself.
+            if (task != null && task.Id != Task.CurrentId && task.Status != TaskStatus.RanToCompletion && task.Status != TaskStatus.Canceled && task.Status != TaskStatus.Faulted)
                 task.Wait();
 
             lock (syncState)
@@ -208,7 +209,7 @@ namespace Alretro.Threading
                 throw new System.InvalidOperationException("InvalidOperation_ThreadWrongThreadStart");
             }
             
-            if (task != null && task.Status != TaskStatus.RanToCompletion && task.Status != TaskStatus.Canceled && task.Status != TaskStatus.Faulted)
+            if (task != null && task.Id != Task.CurrentId && task.Status != TaskStatus.RanToCompletion && task.Status != TaskStatus.Canceled && task.Status != TaskStatus.Faulted)
                 task.Wait();
 
             lock (syncState)
