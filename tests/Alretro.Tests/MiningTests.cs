@@ -139,10 +139,12 @@ namespace Alretro.Tests
         public void WalletAndMinerMineARound()
         {
             ConcurrentQueue<string> performed = new ConcurrentQueue<string>();
+            ConcurrentQueue<string> finalProgress = new ConcurrentQueue<string>();
             ManualResetEventSlim completed = new ManualResetEventSlim();
             Mine(0, miner =>
             {
                 miner.MinerTaskPerformed += (m, file) => performed.Enqueue(file);
+                miner.MinerTaskProgress += (m, file, read, total) => { if (read == total) finalProgress.Enqueue(file); };
                 miner.MinerRoundCompleted += (m, info) => completed.Set();
             }, (node, miner, commits) =>
             {
@@ -151,6 +153,7 @@ namespace Alretro.Tests
                 Assert.Equal(PlotFolder.AccountId, seen.Last().CommitInfo.Account.AddressId);
                 Assert.True(completed.Wait(Patience));
                 Assert.Equal(new[] { plots.PlotFile }, performed.ToArray());
+                Assert.Equal(new[] { plots.PlotFile }, finalProgress.ToArray());
             });
         }
 
@@ -172,6 +175,29 @@ namespace Alretro.Tests
                 Assert.True(completed.Wait(Patience));
                 Assert.Equal(2, performed.Count);
             });
+        }
+
+        [Fact]
+        public void RoundGivenUpRaisesNoCompletion()
+        {
+            Miner miner = new Miner(new MinerWallet(FreeAddress()), new[] { plots.Directory });
+            BlockingCollection<ulong> rounds = new BlockingCollection<ulong>();
+            ManualResetEventSlim gate = new ManualResetEventSlim();
+            ManualResetEventSlim aborted = new ManualResetEventSlim();
+            int progress = 0;
+            miner.MinerTaskProgress += (m, file, read, total) => { if (Interlocked.Increment(ref progress) == 1) gate.Wait(Patience); };
+            miner.MinerTaskAborted += (m, file, read, total) => aborted.Set();
+            miner.MinerRoundCompleted += (m, info) => rounds.Add(info.Height);
+
+            miner.Start(Round(Height, Signature));
+            Assert.True(SpinWait.SpinUntil(() => progress == 1, Patience));
+            miner.Start(Round(Height + 1, Signature));
+            ulong height;
+            Assert.True(rounds.TryTake(out height, Patience));
+            Assert.Equal(Height + 1, height);
+            gate.Set();
+            Assert.True(aborted.Wait(Patience));
+            Assert.False(rounds.TryTake(out height, 1000));
         }
 
         [Fact]
@@ -199,6 +225,31 @@ namespace Alretro.Tests
                 MinerWalletCommitInfo commit;
                 Assert.False(commits.TryTake(out commit, 1500));
             });
+        }
+
+        [Fact]
+        public void StoppedWalletsPollTheirNodeWhenStartedAgain()
+        {
+            string address = FreeAddress();
+            using (NodeServer node = new NodeServer(address, Height, BaseTarget, Signature, 0, 0))
+            {
+                MinerWalletManager manager = new MinerWalletManager();
+                MinerWallet wallet = Wallet(address, null);
+                BlockingCollection<ulong> rounds = new BlockingCollection<ulong>();
+                wallet.NewMiningInfo += (w, info) => rounds.Add(info.Height);
+                manager.AddWallet(wallet);
+                manager.Start();
+                ulong height;
+                Assert.True(rounds.TryTake(out height, Patience));
+
+                manager.Stop();
+                manager.Start();
+                Assert.True(wallet.IsWorking);
+                node.NextRound();
+                Assert.True(rounds.TryTake(out height, Patience));
+                Assert.Equal(Height + 1, height);
+                manager.Stop();
+            }
         }
 
         [Fact]

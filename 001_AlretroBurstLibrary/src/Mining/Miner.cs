@@ -250,10 +250,10 @@ namespace Alretro.Burst.Library.Mining
             {
                 if (data.ContainsKey(d))
                 {
-                    data[d].Workers.Remove(worker);
                     // Round completion is raised per directory, when that directory has no running
-                    // workers and no queued tasks left.
-                    if ((data[d].Workers.Count == 0) && (data[d].Tasks.Count == 0))
+                    // workers and no queued tasks left; a worker of a round given up is no longer
+                    // listed and completes nothing.
+                    if (data[d].Workers.Remove(worker) && (data[d].Workers.Count == 0) && (data[d].Tasks.Count == 0))
                     {
                         RaiseMinerRoundCompleted(wp.Info);
                         Console.WriteLine("{0:HH:mm:ss}: Miner completed for {1}", DateTime.Now, wallet.Address);
@@ -330,7 +330,7 @@ namespace Alretro.Burst.Library.Mining
                 using (FileStream stream = new FileStream(wp.PlotFile.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1024, (FileOptions)FILE_FLAG_NO_BUFFERING))
                 {
                     // loop stagger blocks until end of plot file is reached
-                    while (!workerState.IsStopRequested && startStaggerBlock <= endStaggerBlock)
+                    while (!workerState.IsStopRequested && startStaggerBlock < endStaggerBlock)
                     {
                         while (extendedIndex < staggerSize)
                         {

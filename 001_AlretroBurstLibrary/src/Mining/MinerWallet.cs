@@ -104,12 +104,18 @@ namespace Alretro.Burst.Library.Mining
 
         public void Start()
             {
+            ThreadWorker previousThread;
+            lock (sync) previousThread = infoThread;
+            // A stopped wallet starts again once its last cycle has ended; the wait is outside the
+            // lock, which that cycle takes.
+            if (previousThread != null && previousThread.IsStopRequested) previousThread.Join();
             lock (sync)
                 {
-                // A second Start is a no-op. Stop does not clear infoThread, so a stopped wallet
-                // cannot be restarted through this method.
-                if (infoThread != null) return;
-                infoThread = new ThreadWorker(InfoThread);
+                // A second Start on a running wallet is a no-op. Like StartMining, this reuses the
+                // existing worker.
+                if (infoThread != null && infoThread.IsRunning) return;
+                if (infoThread == null)
+                    infoThread = new ThreadWorker(InfoThread);
                 infoThread.Start();
                 infoThread.Name = "Wallet thread";
                 }
