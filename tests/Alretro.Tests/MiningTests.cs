@@ -228,27 +228,39 @@ namespace Alretro.Tests
         }
 
         [Fact]
-        public void StoppedWalletsPollTheirNodeWhenStartedAgain()
+        public void StoppedWalletsPollAndMineWhenStartedAgain()
         {
             string address = FreeAddress();
             using (NodeServer node = new NodeServer(address, Height, BaseTarget, Signature, 0, 0))
             {
                 MinerWalletManager manager = new MinerWalletManager();
                 MinerWallet wallet = Wallet(address, null);
+                Miner miner = new Miner(wallet, new[] { plots.Directory });
                 BlockingCollection<ulong> rounds = new BlockingCollection<ulong>();
-                wallet.NewMiningInfo += (w, info) => rounds.Add(info.Height);
+                miner.MinerRoundCompleted += (m, info) => rounds.Add(info.Height);
+                wallet.AddMiner(miner);
                 manager.AddWallet(wallet);
                 manager.Start();
-                ulong height;
-                Assert.True(rounds.TryTake(out height, Patience));
+                manager.StartMining();
+                try
+                {
+                    ulong height;
+                    Assert.True(rounds.TryTake(out height, Patience));
 
-                manager.Stop();
-                manager.Start();
-                Assert.True(wallet.IsWorking);
-                node.NextRound();
-                Assert.True(rounds.TryTake(out height, Patience));
-                Assert.Equal(Height + 1, height);
-                manager.Stop();
+                    manager.StopMining();
+                    manager.StartMining();
+                    manager.Stop();
+                    manager.Start();
+                    Assert.True(wallet.IsMining && wallet.IsWorking);
+                    node.NextRound();
+                    while (rounds.TryTake(out height, Patience) && height == Height) { }
+                    Assert.Equal(Height + 1, height);
+                }
+                finally
+                {
+                    manager.StopMining();
+                    manager.Stop();
+                }
             }
         }
 

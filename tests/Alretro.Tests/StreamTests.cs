@@ -27,13 +27,13 @@ namespace Alretro.Tests
         /// Writes content to a temporary file, hands it to use through a NotBufferedFileStream and
         /// returns the file's bytes afterwards.
         /// </summary>
-        private static byte[] OnFile(byte[] content, FileAccess access, Action<NotBufferedFileStream> use)
+        private static byte[] OnFile(byte[] content, FileAccess access, Action<NotBufferedFileStream> use, FileMode mode = FileMode.Open)
         {
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, content);
             try
             {
-                using (NotBufferedFileStream stream = new NotBufferedFileStream(path, FileMode.Open, access))
+                using (NotBufferedFileStream stream = new NotBufferedFileStream(path, mode, access))
                     use(stream);
                 return File.ReadAllBytes(path);
             }
@@ -97,6 +97,13 @@ namespace Alretro.Tests
             new byte[] { 8, 7, 6 }.CopyTo(expected, 701);
             new byte[] { 5, 4 }.CopyTo(expected, 1100);
             Assert.Equal(expected, written);
+        }
+
+        [Fact]
+        public void NotBufferedFileStreamAppendsAfterExistingData()
+        {
+            byte[] written = OnFile(new byte[] { 1, 2, 3, 4, 5 }, FileAccess.Write, stream => stream.Write(new byte[] { 9, 9 }, 0, 2), FileMode.Append);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 9, 9 }, written);
         }
 
         [Fact]

@@ -522,10 +522,14 @@ namespace Alretro.Burst.Library.Mining
         ThreadWorker miningThread;
         public void StartMining()
             {
+            ThreadWorker previousThread;
+            lock (sync) previousThread = miningThread;
+            // As in Start, a pending stop is waited out, outside the lock that the mining thread
+            // takes, so mining can be restarted right after StopMining.
+            if (previousThread != null && previousThread.IsStopRequested) previousThread.Join();
             lock (sync)
                 {
-                // Unlike Start, this reuses the existing worker, so mining can be restarted after
-                // StopMining.
+                // This reuses the existing worker.
                 if (miningThread != null && miningThread.IsRunning) return;
                 if (miningThread == null)
                     miningThread = new ThreadWorker(MiningThread);

@@ -62,22 +62,24 @@ namespace Alretro.IO
         private bool disposedValue = false;
 
         /// <summary>
-        /// Probes positions 2, 4, 8 and so on up to 16 MiB; the first one the stream accepts is
-        /// taken as the sector size, and the position is then reset to 0.
+        /// Probes 2, 4, 8 and so on up to 16 MiB past the position the file was opened at (the end
+        /// in Append mode); the first one the stream accepts is taken as the sector size, and the
+        /// position is then set back to where it was opened.
         /// </summary>
         private void ResolveSectorSize()
         {
             Exception lastException = null;
+            long openPosition = fileStream.Position;
             long maxSectorSize = 2;
             while(maxSectorSize <= 0x1000000)
             {
                 try
                 {
-                    fileStream.Position = maxSectorSize;
+                    fileStream.Position = openPosition + maxSectorSize;
 
                     this.sectorSize = maxSectorSize;
 
-                    fileStream.Position = 0;
+                    fileStream.Position = openPosition;
                 }
                 catch (Exception ex)
                 {
