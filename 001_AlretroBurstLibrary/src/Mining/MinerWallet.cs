@@ -104,20 +104,26 @@ namespace Alretro.Burst.Library.Mining
 
         public void Start()
             {
+            StartWorker(ref infoThread, InfoThread, "Wallet thread");
+            }
+
+        /// <summary>
+        /// Starts the worker, creating it on first use and reusing it after a stop; a running
+        /// worker is left alone. A stop still pending is waited out first, outside the lock, which
+        /// the worker's last cycle takes.
+        /// </summary>
+        private void StartWorker(ref ThreadWorker worker, ThreadWorkerStart work, string name)
+            {
             ThreadWorker previousThread;
-            lock (sync) previousThread = infoThread;
-            // A stopped wallet starts again once its last cycle has ended; the wait is outside the
-            // lock, which that cycle takes.
+            lock (sync) previousThread = worker;
             if (previousThread != null && previousThread.IsStopRequested) previousThread.Join();
             lock (sync)
                 {
-                // A second Start on a running wallet is a no-op. Like StartMining, this reuses the
-                // existing worker.
-                if (infoThread != null && infoThread.IsRunning) return;
-                if (infoThread == null)
-                    infoThread = new ThreadWorker(InfoThread);
-                infoThread.Start();
-                infoThread.Name = "Wallet thread";
+                if (worker != null && worker.IsRunning) return;
+                if (worker == null)
+                    worker = new ThreadWorker(work);
+                worker.Start();
+                worker.Name = name;
                 }
             }
 
@@ -522,20 +528,7 @@ namespace Alretro.Burst.Library.Mining
         ThreadWorker miningThread;
         public void StartMining()
             {
-            ThreadWorker previousThread;
-            lock (sync) previousThread = miningThread;
-            // As in Start, a pending stop is waited out, outside the lock that the mining thread
-            // takes, so mining can be restarted right after StopMining.
-            if (previousThread != null && previousThread.IsStopRequested) previousThread.Join();
-            lock (sync)
-                {
-                // This reuses the existing worker.
-                if (miningThread != null && miningThread.IsRunning) return;
-                if (miningThread == null)
-                    miningThread = new ThreadWorker(MiningThread);
-                miningThread.Start();
-                miningThread.Name = "Miner thread";
-                }
+            StartWorker(ref miningThread, MiningThread, "Miner thread");
             }
 
         public void StopMining()
