@@ -5,9 +5,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Alretro.Burst.Library;
 using Alretro.Burst.Library.Miner;
 using Alretro.Burst.Library.Mining;
+using Alretro.Burst.Library.Nxt;
 using BurstNode;
 using Xunit;
 
@@ -225,6 +227,33 @@ namespace Alretro.Tests
                 MinerWalletCommitInfo commit;
                 Assert.False(commits.TryTake(out commit, 1500));
             });
+        }
+
+        [Fact]
+        public async Task EmptyRepliesArePolledAgainWhileCommitsWait()
+        {
+            string address = FreeAddress();
+            HttpListener node = new HttpListener();
+            node.Prefixes.Add("http://" + address + "/");
+            node.Start();
+            MinerWallet wallet = Wallet(address, null);
+            try
+            {
+                wallet.PushCommit(new MinerWalletCommit(Round(Height, Signature), new NxtAddressStub(PlotFolder.AccountId.ToString()), 100, 1));
+                wallet.Start();
+                for (int poll = 0; poll < 3; poll++)
+                {
+                    Task<HttpListenerContext> request = node.GetContextAsync();
+                    Assert.Same(request, await Task.WhenAny(request, Task.Delay(Patience)));
+                    (await request).Response.Close();
+                }
+                Assert.True(wallet.IsWorking);
+            }
+            finally
+            {
+                wallet.Stop();
+                node.Close();
+            }
         }
 
         [Fact]

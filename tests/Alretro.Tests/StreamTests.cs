@@ -137,6 +137,7 @@ namespace Alretro.Tests
             Assert.Equal(10, sub.Read(buffer, 0, 20));
             Assert.Equal(Slice(Bytes(100), 20, 10), Slice(buffer, 0, 10));
             Assert.Equal(10, sub.Position);
+            Assert.Equal(-1, sub.ReadByte());
 
             Assert.Equal(10, sub.Seek(50, SeekOrigin.Begin));
             Assert.Equal(7, sub.Seek(-3, SeekOrigin.End));

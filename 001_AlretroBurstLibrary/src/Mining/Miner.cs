@@ -633,13 +633,14 @@ namespace Alretro.Burst.Library.Mining
                             (FileOptions)FILE_FLAG_NO_BUFFERING))
                         {
                             // Probes powers of two from 2 up to 16 MiB and takes the first
-                            // position the unbuffered stream accepts as the sector size; zero
-                            // means none was found and the worker gives up.
+                            // position the unbuffered stream can read from as the sector size;
+                            // zero means none was found and the worker gives up.
                             for (long seek = 2; seek <= 16777216; seek *= 2)
                             {
                                 try
                                 {
                                     stream.Position = seek;
+                                    stream.Read(new byte[seek], 0, (int)seek);
                                     this.Directory.SectorSize = seek;
                                     break;
                                 }

@@ -254,8 +254,9 @@ namespace Alretro.Burst.Library.Mining
                                 }
                             }
 
-                        // If the very first fetch fails, the 'continue' skips this whole section,
-                        // so currentMiningInfo is never null here.
+                        // Until a round has been read (an empty reply skips the parsing above),
+                        // queued commits wait for a later cycle.
+                        if (currentMiningInfo == null) continue;
                         var currentCommits = new List<MinerWalletCommit>();
                         var pendingCommits = new List<MinerWalletCommit>();
                         var futureCommits = new List<MinerWalletCommit>();

@@ -63,8 +63,8 @@ namespace Alretro.IO
 
         /// <summary>
         /// Probes 2, 4, 8 and so on up to 16 MiB past the position the file was opened at (the end
-        /// in Append mode); the first one the stream accepts is taken as the sector size, and the
-        /// position is then set back to where it was opened.
+        /// in Append mode); the first one the stream can read from (or, write-only, seek to) is
+        /// taken as the sector size, and the position is then set back to where it was opened.
         /// </summary>
         private void ResolveSectorSize()
         {
@@ -76,6 +76,7 @@ namespace Alretro.IO
                 try
                 {
                     fileStream.Position = openPosition + maxSectorSize;
+                    if (fileStream.CanRead) fileStream.Read(new byte[maxSectorSize], 0, (int)maxSectorSize);
 
                     this.sectorSize = maxSectorSize;
 
@@ -91,8 +92,9 @@ namespace Alretro.IO
                 }
                 return;// ok, resolved
             }
-            // If every probe fails, the exception from the last probe is rethrown so the caller
-            // sees the underlying cause.
+            // If every probe fails, the file is closed and the exception from the last probe is
+            // rethrown so the caller sees the underlying cause.
+            fileStream.Dispose();
             if (lastException != null) throw lastException;
             throw new Exception("Could not autoresolve sector size");
         }

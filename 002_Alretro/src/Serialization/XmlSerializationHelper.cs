@@ -210,7 +210,7 @@ namespace Alretro.Serialization
 
             reader.ReadStartElement(name);
 
-            Type t = Type.GetType(typeString);
+            Type t = typeString == null ? null : Type.GetType(typeString);
 
             Type extpectedT = typeof(T);
             T value;
@@ -223,7 +223,8 @@ namespace Alretro.Serialization
                 // document cannot make the reader build an unrelated class.
                 if (t != null && !extpectedT.GetTypeInfo().IsAssignableFrom(t.GetTypeInfo()))
                     throw new InvalidOperationException(String.Format(CultureInfo.InvariantCulture, "The element '{0}' declares type '{1}', which is not assignable to '{2}'.", name, typeString, extpectedT.FullName));
-                value = Deserialize<T>(reader, t);
+                // A missing or unknown recorded type is read as the expected type.
+                value = Deserialize<T>(reader, t ?? extpectedT);
             }
             
             reader.ReadEndElement();                

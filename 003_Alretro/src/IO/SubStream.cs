@@ -219,7 +219,7 @@ namespace Alretro.IO
             lock (baseStream)
             {
                 if (isRestricted && Position >= Length)
-                    throw new EndOfStreamException();
+                    return -1;
 
                 SetInternalStreamToPosition();
                 long startPosition = baseStream.Position;

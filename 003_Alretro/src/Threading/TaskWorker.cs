@@ -155,8 +155,8 @@ namespace Alretro.Threading
         {
             lock (syncState)
             {
-                // The check and the later state change happen under separate locks, so two
-                // concurrent Start calls can both pass this check.
+                // The check is repeated under the lock that starts the task, so of two
+                // concurrent Start calls only one starts it.
                 if (this.workerState == State.Running || this.workerState == State.StopRequested)
                     throw new Exception("The caller attempted to start a thread worker that is already running");
             }
@@ -178,6 +178,8 @@ namespace Alretro.Threading
 
             lock (syncState)
             {
+                if (this.workerState == State.Running || this.workerState == State.StopRequested)
+                    throw new Exception("The caller attempted to start a thread worker that is already running");
                 // LongRunning asks the scheduler for a dedicated thread, since the work is
                 // expected to loop until a stop request.
                 this.task = new Task(this.Work, TaskCreationOptions.LongRunning);
@@ -214,6 +216,8 @@ namespace Alretro.Threading
 
             lock (syncState)
             {
+                if (this.workerState == State.Running || this.workerState == State.StopRequested)
+                    throw new Exception("The caller attempted to start a thread worker that is already running");
                 this.task = new Task(this.ParameterizedWork, parameter, TaskCreationOptions.LongRunning);
                 this.task.Start();
                 this.workerState = State.Running;
