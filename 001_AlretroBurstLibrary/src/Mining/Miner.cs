@@ -140,7 +140,7 @@ namespace Alretro.Burst.Library.Mining
             {
                 // Requiring twice the minimum keeps every chunk at least MinimumWorkerChunkSize
                 // nonces long after the remainder is spread.
-                ulong minChunkSizeWithOverhead = (ulong)MinimumWorkerChunkSize * 2;
+                ulong minChunkSizeWithOverhead = MinimumWorkerChunkSize * 2;
 
                 foreach (KeyValuePair<PlotDirectoryData, MinerData> p in data)
                 {

@@ -107,8 +107,7 @@ namespace Alretro.Reflection
 					{
 						// Loading by assembly name instead of by path puts the assembly in the
 						// default load context, where ordinary type resolution can find it.
-						var assemblyName = AssemblyName.GetAssemblyName(path);
-						var assembly = Assembly.Load(assemblyName);
+						Assembly.Load(AssemblyName.GetAssemblyName(path));
 					}
 					catch (FileNotFoundException) { }
 					catch (BadImageFormatException) { }

@@ -187,9 +187,8 @@ namespace Alretro.Serialization
 
         public T ReadAttribute<T>(XmlReader reader, String name)
         {
-            String attributeValue = (String)reader.GetAttribute(name);
-            T value = (T)Convert.ChangeType(attributeValue, typeof(T), CultureInfo.InvariantCulture);
-            return value;
+            String attributeValue = reader.GetAttribute(name);
+            return (T)Convert.ChangeType(attributeValue, typeof(T), CultureInfo.InvariantCulture);
         }
 
         public T ReadCastedElement<T>(XmlReader reader, String name)

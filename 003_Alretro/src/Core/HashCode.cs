@@ -22,7 +22,6 @@ namespace Alretro.Core
 
         public HashCode Hash<T>(T obj)
         {
-            var c = EqualityComparer<T>.Default;
             // The default value of T, including null, contributes 0, so null items need no special
             // handling.
             var h = EqualityComparer<T>.Default.Equals(obj, default(T)) ? 0 : obj.GetHashCode();
@@ -36,7 +35,6 @@ namespace Alretro.Core
             HashCode returnValue = this;
             if (obj != null)
             {
-                var c = EqualityComparer<T>.Default;
                 foreach (T value in obj)
                 {
                     returnValue = returnValue.Hash(value);

@@ -162,7 +162,7 @@ namespace Alretro.IO
                     }
 
                     long startPosition = currentStream.Position;
-                    int currentRead = currentStream.Read(buffer, (int)offset, currentReadCount);
+                    int currentRead = currentStream.Read(buffer, offset, currentReadCount);
                     totalRead += currentRead;
                     // Position advances by how far the part actually moved, so a short read keeps
                     // both positions aligned.
@@ -227,7 +227,7 @@ namespace Alretro.IO
                     }
 
                     long startPosition = currentStream.Position;
-                    currentStream.Write(buffer, (int)offset, currentWriteCount);
+                    currentStream.Write(buffer, offset, currentWriteCount);
                     position += (currentStream.Position - startPosition);
 
                     offset += currentWriteCount;
