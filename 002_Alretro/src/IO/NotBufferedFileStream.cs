@@ -27,7 +27,7 @@ namespace Alretro.IO
         { }
 
         public NotBufferedFileStream(String path, FileMode mode, FileAccess access, FileShare share)
-            : this(path, mode, access, share, 4096)
+            : this(path, mode, access, share, DefaultBufferSize)
         { }
 
         public NotBufferedFileStream(String path, FileMode mode, FileAccess access, FileShare share, Int32 bufferSize)

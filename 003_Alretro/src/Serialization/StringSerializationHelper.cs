@@ -28,7 +28,7 @@ namespace Alretro.Serialization
                 // Example: a{b becomes a\{b, and a\b becomes a\\b.
                 if (value[i] == BoxPrefix || value[i] == BoxPostfix || value[i] == Slash)
                 {
-                    builder.Append('\\');
+                    builder.Append(Slash);
                 }
                 builder.Append(value[i]);
             }
