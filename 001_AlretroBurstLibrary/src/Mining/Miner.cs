@@ -536,15 +536,15 @@ namespace Alretro.Burst.Library.Mining
 
                     foreach (string filePath in Directory.GetFiles(DirectoryPath))
                     {
-                        bool void_file = false;
+                        bool alreadyListed = false;
                         foreach (PlotFileData d in files)
                             if (d.FilePath == filePath)
                             {
-                                void_file = true;
+                                alreadyListed = true;
                                 break;
                             }
 
-                        if (void_file) continue;
+                        if (alreadyListed) continue;
 
                         try
                         {

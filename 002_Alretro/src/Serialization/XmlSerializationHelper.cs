@@ -134,9 +134,9 @@ namespace Alretro.Serialization
         private String  GetStringValue<T>(T value)
         {
             String stringValue = null;
-            var sUnknown = value as ITypeSerializable<String>;
-            if (sUnknown != null)
-                sUnknown.Serialize(out stringValue);
+            var serializable = value as ITypeSerializable<String>;
+            if (serializable != null)
+                serializable.Serialize(out stringValue);
             else
             {
                 try
@@ -211,19 +211,19 @@ namespace Alretro.Serialization
 
             Type t = typeString == null ? null : Type.GetType(typeString);
 
-            Type extpectedT = typeof(T);
+            Type expectedType = typeof(T);
             T value;
             // A sealed expected type cannot have a different runtime type, so the recorded type
             // name is ignored.
-            if(extpectedT.GetTypeInfo().IsSealed) value = Deserialize<T>(reader);
+            if(expectedType.GetTypeInfo().IsSealed) value = Deserialize<T>(reader);
             else
             {
                 // Rejects a declared type that is not assignable to T, so a type name in the
                 // document cannot make the reader build an unrelated class.
-                if (t != null && !extpectedT.GetTypeInfo().IsAssignableFrom(t.GetTypeInfo()))
-                    throw new InvalidOperationException(String.Format(CultureInfo.InvariantCulture, "The element '{0}' declares type '{1}', which is not assignable to '{2}'.", name, typeString, extpectedT.FullName));
+                if (t != null && !expectedType.GetTypeInfo().IsAssignableFrom(t.GetTypeInfo()))
+                    throw new InvalidOperationException(String.Format(CultureInfo.InvariantCulture, "The element '{0}' declares type '{1}', which is not assignable to '{2}'.", name, typeString, expectedType.FullName));
                 // A missing or unknown recorded type is read as the expected type.
-                value = Deserialize<T>(reader, t ?? extpectedT);
+                value = Deserialize<T>(reader, t ?? expectedType);
             }
             
             reader.ReadEndElement();                
